@@ -98,7 +98,7 @@ public class AzureROPCTokenProvider : ITokenProvider
                 // On failure the body is read as JSON, and its error and error_description fields
                 // become the exception message.
                 dynamic errorObj = JsonConvert.DeserializeObject(responseContent)!;
-                throw new Exception(errorObj.error + " - " + errorObj.error_description);
+                throw new Exception((string)errorObj.error + " - " + (string)errorObj.error_description);
             }
 
             var parsed = JsonConvert.DeserializeObject<AzureTokenResponse>(responseContent)

@@ -20,7 +20,7 @@ public sealed class CloudFixture : IDisposable
     {
         Cloud = new Cloud(["--outbox", Path.Combine(Dir, "outbox"), "--ca", Path.Combine(Dir, "ca.pem"),
             "--user", "alice@contoso.test:Secret1", "--user", "bob@contoso.test:Secret2:mfa",
-            "--app", "mail-app:app-secret", "--app", "device-app::public", "--app", "private-app:x", "--device-user", "alice@contoso.test"]);
+            "--app", "mail-app:app-secret", "--app", "device-app::public", "--device-user", "alice@contoso.test"]);
         ca = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(Dir, "ca.pem")));
         using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser, OpenFlags.ReadWrite))
         {

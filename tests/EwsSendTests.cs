@@ -24,6 +24,18 @@ public class EwsSendTests(CloudFixture cloud)
         Assert.Equal("report.pdf", sent.Attachments.Single().ContentDisposition.FileName);
     }
 
+    [Theory]
+    [InlineData(ExchangeAuthTypes.ApiOwnerUser)]
+    [InlineData(ExchangeAuthTypes.ApiAppUser)]
+    public void TokensSendForTheirMailbox(ExchangeAuthTypes auth)
+    {
+        // The app token acts for From, the user token for the user signed in (alice).
+        Send(auth, "ews " + auth, s => s.From = "bob@contoso.test");
+
+        var mailbox = auth == ExchangeAuthTypes.ApiAppUser ? "bob@contoso.test" : "alice@contoso.test";
+        Assert.Equal("report.pdf", cloud.Sent(mailbox, "ews " + auth).Attachments.Single().ContentDisposition.FileName);
+    }
+
     [Fact]
     public void BasicWithAWrongPasswordThrows()
     {

@@ -39,7 +39,10 @@ try
 }
 catch (Exception ex)
 {
-    Console.Error.WriteLine("Sending failed: " + ex.Message);
+    for (var inner = ex; inner != null; inner = inner.InnerException)
+    {
+        Console.Error.WriteLine((inner == ex ? "Sending failed: " : "  ") + inner.Message);
+    }
     return 1;
 }
 

@@ -217,7 +217,7 @@ public sealed class Cloud : IDisposable
                 return account.NeedsMfa
                     ? SignInError(400, "invalid_grant", "AADSTS50076: Due to a configuration change made by your administrator, or because you moved to a new location, you must use multi-factor authentication to access the resource.")
                     : Issue(tenant, new Grant(clientId, user, scope, DateTime.UtcNow.AddHours(1)));
-            case "urn:ietf:params:oauth:grant-type:device_code":
+            case "device_code" or "urn:ietf:params:oauth:grant-type:device_code":
                 if (!app.IsPublic && secret == null)
                 {
                     return SignInError(401, "invalid_client", "AADSTS7000218: The request body must contain the following parameter: 'client_assertion' or 'client_secret'.");
