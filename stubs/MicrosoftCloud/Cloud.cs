@@ -187,6 +187,9 @@ public sealed class Cloud : IDisposable
          "metadata":[{"preferred_network":"login.microsoftonline.com","preferred_cache":"login.windows.net","aliases":["login.microsoftonline.com","login.windows.net","login.microsoft.com","sts.windows.net"]}]}
         """);
 
+    /// <summary>What Entra ID answers a confidential client that sends no secret.</summary>
+    private static readonly Response NoSecret = SignInError(401, "invalid_client", "AADSTS7000218: The request body must contain the following parameter: 'client_assertion' or 'client_secret'.");
+
     private static Response SignInError(int status, string error, string description) =>
         new(status, JsonSerializer.Serialize(new { error, error_description = description }));
 
@@ -206,7 +209,7 @@ public sealed class Cloud : IDisposable
         {
             case "client_credentials":
                 return secret == null
-                    ? SignInError(401, "invalid_client", "AADSTS7000218: The request body must contain the following parameter: 'client_assertion' or 'client_secret'.")
+                    ? NoSecret
                     : Issue(tenant, new Grant(clientId, null, scope, DateTime.UtcNow.AddHours(1)));
             case "password":
                 var user = form.GetValueOrDefault("username", "");
@@ -220,7 +223,7 @@ public sealed class Cloud : IDisposable
             case "device_code" or "urn:ietf:params:oauth:grant-type:device_code":
                 if (!app.IsPublic && secret == null)
                 {
-                    return SignInError(401, "invalid_client", "AADSTS7000218: The request body must contain the following parameter: 'client_assertion' or 'client_secret'.");
+                    return NoSecret;
                 }
                 return deviceCodes.TryRemove(form.GetValueOrDefault("device_code", ""), out var device) && device.App == clientId
                     ? Issue(tenant, device with { Expires = DateTime.UtcNow.AddHours(1) })
