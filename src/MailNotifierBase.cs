@@ -206,6 +206,11 @@ public abstract class MailNotifierBase : IActivity, IDisposable
 
         if (saveType is HtmlSaveOptions)
         {
+            msg.Save(fileName + ".html", saveType);
+        }
+
+        if (saveType is MhtSaveOptions)
+        {
             msg.Save(fileName + ".mhtml", saveType);
         }
     }

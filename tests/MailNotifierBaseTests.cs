@@ -127,7 +127,8 @@ public class MailNotifierBaseTests : IDisposable
         notifier.SaveMessageToPath(msg, new MhtSaveOptions(), name + "2");
         notifier.SaveMessageToPath(msg, new MsgSaveOptions(MailMessageSaveType.OutlookMessageFormatUnicode), name);
 
-        Assert.IsType<MultipartRelated>(MimeMessage.Load(name + ".mhtml").Body);
-        Assert.Equal(new[] { "saved.mhtml", "saved.msg" }, Directory.GetFiles(dir, "saved*").Select(Path.GetFileName).Order());
+        Assert.Equal(msg.HtmlBody, System.IO.File.ReadAllText(name + ".html"));
+        Assert.IsType<MultipartRelated>(MimeMessage.Load(name + "2.mhtml").Body);
+        Assert.Equal(new[] { "saved.html", "saved.msg", "saved2.mhtml" }, Directory.GetFiles(dir, "saved*").Select(Path.GetFileName).Order());
     }
 }

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the paid mail library's message model: a message with its text and HTML bodies,
- * attachments and inline linked resources, saved as EML, Outlook MSG or MHTML. The MIME work is
- * handed to MimeKit and the MSG work to MsgKit.
+ * attachments and inline linked resources, saved as EML, Outlook MSG, MHTML or HTML. The MIME
+ * work is handed to MimeKit and the MSG work to MsgKit.
  */
 using MimeKit;
 
@@ -43,6 +43,9 @@ public class MailMessage
             case MailMessageSaveType.MHtmlFormat:
                 // MHTML is the HTML body with its linked resources, without text body or attachments.
                 ToMime(false).WriteTo(stream);
+                break;
+            case MailMessageSaveType.HtmlFormat:
+                stream.Write(System.Text.Encoding.UTF8.GetBytes(HtmlBody ?? Body));
                 break;
             default:
                 ToMime(true).WriteTo(stream);

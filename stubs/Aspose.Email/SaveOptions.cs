@@ -8,7 +8,8 @@ public enum MailMessageSaveType
 {
     EmlFormat,
     OutlookMessageFormatUnicode,
-    MHtmlFormat
+    MHtmlFormat,
+    HtmlFormat
 }
 
 /// <summary>Says in which format a message is saved.</summary>
@@ -35,12 +36,13 @@ public class MsgSaveOptions : SaveOptions
     public bool PreserveSignature { get; set; }
 }
 
-/// <summary>Saves the HTML body with its linked resources as one MHTML file.</summary>
+/// <summary>Saves the HTML body alone as an HTML file.</summary>
 public class HtmlSaveOptions : SaveOptions
 {
-    public HtmlSaveOptions() => MailMessageSaveType = MailMessageSaveType.MHtmlFormat;
+    public HtmlSaveOptions() => MailMessageSaveType = MailMessageSaveType.HtmlFormat;
 }
 
+/// <summary>Saves the HTML body with its linked resources as one MHTML file.</summary>
 public class MhtSaveOptions : SaveOptions
 {
     public MhtSaveOptions() => MailMessageSaveType = MailMessageSaveType.MHtmlFormat;
