@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Linq.Expressions;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Text;
@@ -33,8 +32,8 @@ namespace LantaNix
       Action<string> report = null,
       bool allowInteractiveGraphDeviceCode = false)
     {
-      ArgumentNullException.ThrowIfNull(settings, nameof (settings));
-      ArgumentNullException.ThrowIfNull(message, nameof (message));
+      ArgumentNullException.ThrowIfNull(settings);
+      ArgumentNullException.ThrowIfNull(message);
       cancellationToken.ThrowIfCancellationRequested();
 
       switch (settings.ConnectionType)
@@ -84,20 +83,20 @@ namespace LantaNix
       {
         case ExchangeAuthTypes.Basic:
           credential = settings.IsWindowsAuthentication
-            ? (ICredentials) CredentialCache.DefaultNetworkCredentials
-            : (ICredentials) new NetworkCredential(settings.UserName, settings.PassWord, settings.Domain);
+            ? CredentialCache.DefaultNetworkCredentials
+            : new NetworkCredential(settings.UserName, settings.PassWord, settings.Domain);
           break;
         case ExchangeAuthTypes.ApiOwnerUser:
-          string[] scopes1 = new string[1]{ "EWS.AccessAsUser.All" };
-          ITokenProvider tokenProvider1 = (ITokenProvider) new AzureROPCTokenProvider(settings.TenantId?.Trim(), settings.ClientId?.Trim(), settings.ClientSecret?.Trim(), settings.UserName, settings.PassWord, scopes1);
-          credential = (ICredentials) new OAuthNetworkCredential(tokenProvider1)
+          string[] ewsScopes = { "EWS.AccessAsUser.All" };
+          ITokenProvider userTokenProvider = new AzureROPCTokenProvider(settings.TenantId?.Trim(), settings.ClientId?.Trim(), settings.ClientSecret?.Trim(), settings.UserName, settings.PassWord, ewsScopes);
+          credential = new OAuthNetworkCredential(userTokenProvider)
           {
             UserName = settings.UserName
           };
           break;
         case ExchangeAuthTypes.ApiAppUser:
-          ITokenProvider tokenProvider2 = (ITokenProvider) new AzureClientCredsTokenProvider(settings.TenantId, settings.ClientId, settings.ClientSecret);
-          credential = (ICredentials) new OAuthNetworkCredential(tokenProvider2)
+          ITokenProvider appTokenProvider = new AzureClientCredsTokenProvider(settings.TenantId, settings.ClientId, settings.ClientSecret);
+          credential = new OAuthNetworkCredential(appTokenProvider)
           {
             UserName = settings.From
           };
@@ -274,8 +273,8 @@ namespace LantaNix
     private static string[] GetGraphScopes(MsGraphAuthTypes authType)
     {
       return authType == MsGraphAuthTypes.ClientCredentialsApplication
-        ? new string[1]{ "https://graph.microsoft.com/.default" }
-        : new string[3]{ "Mail.Send", "Mail.Send.Shared", "offline_access" };
+        ? new[] { "https://graph.microsoft.com/.default" }
+        : new[] { "Mail.Send", "Mail.Send.Shared", "offline_access" };
     }
 
     private static TokenCachePersistenceOptions CreateTokenCacheOptions(OutgoingMailSettings settings)
@@ -446,7 +445,7 @@ namespace LantaNix
 
     private static string GetExceptionMessages(Exception ex)
     {
-      System.Collections.Generic.List<string> messages = new System.Collections.Generic.List<string>();
+      List<string> messages = new List<string>();
       for (; ex != null; ex = ex.InnerException)
       {
         if (!string.IsNullOrWhiteSpace(ex.Message))
