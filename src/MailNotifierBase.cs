@@ -76,10 +76,10 @@ public abstract class MailNotifierBase : IActivity, IDisposable
                     throw new Exception("Embedded image '" + linkedImage + "' does not exist");
                 }
 
-                var ex = Path.GetExtension(linkedImage);
+                var extension = Path.GetExtension(linkedImage);
                 string contentType;
                 // Only these extensions are embedded; any other local image type throws.
-                switch (ex)
+                switch (extension)
                 {
                     case ".jpg":
                     case ".jpeg":
